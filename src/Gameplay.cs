@@ -1,0 +1,3 @@
+using EntityStates; using RoR2; using UnityEngine;
+namespace YoungNeji{
+}
