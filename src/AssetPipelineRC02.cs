@@ -6,7 +6,6 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.Rendering;
-using Object = UnityEngine.Object;
 namespace YoungNeji {
 public static class NejiPack {
     public static Dictionary<string, ModelData> Load(string file) {
