@@ -81,13 +81,13 @@ using R2API.Networking; namespace YoungNeji {
 		/// kind in genericFloat. For example, Emit(2, contact, source, 0.6) reaches FeedbackCue's
 		/// kind 2 branch, which plays the counter streak, the reflect visual and a sound.
 		/// </summary>
-		public static void Emit(int kind,Vector3 p,Vector3 end,float size){
+		public static void Emit(int kind,Vector3 p,Vector3 end,float size=0f){
 			if(!NetworkServer.active)return;
 			if(Emitted!=null)Emitted(kind);
 			if(kind==1||kind==-1||kind==-2){TechniqueMessage.Send(null,kind,p,end,size,0);return;}
 			EffectManager.SpawnEffect(cue,new EffectData{origin=p,start=end,scale=size,genericFloat=kind},true);
 		}
-		public static void Owned(CharacterBody b,int kind,float value,Vector3? point=null){if(!NetworkServer.active)return;TechniqueMessage.Send(b,kind,point??b.corePosition,Vector3.zero,value,0);}
+		public static void Owned(CharacterBody b,int kind,float value=0f,Vector3? point=null){if(!NetworkServer.active)return;TechniqueMessage.Send(b,kind,point??b.corePosition,Vector3.zero,value,0);}
 		/// <summary>
 		/// Trail is kind 6: clients stamp an afterimage one unit below the start, also play
 		/// BurstFx, then a sound.

@@ -53,6 +53,7 @@ public sealed class NejiRemoteMotion : MonoBehaviour {
 }
 public static class InputEdges {
     private static readonly FieldInfo raw = typeof(InputBankTest).GetField("rawSprintInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+    public static bool Sprint(InputBankTest bank) => bank.sprint.down;
     public static void TestSprint(InputBankTest bank, bool held) {
         var state = bank.sprint;
         state.PushState(held);

@@ -6,7 +6,7 @@
  * the RESULT053 line reports. Framed profiles save a PNG per sample plus timing.csv under Root.
  * After every profile, Counters053 and Eggs053 run in that order, and then the game quits.
  */
-using BepInEx; using R2API.Networking.Interfaces; using RoR2; using RoR2.UI; using System; using System.Collections; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Reflection; using System.Runtime.InteropServices; using System.Text.RegularExpressions; using UnityEngine; using UnityEngine.UI; using WispPlugin;
+using BepInEx; using R2API.Networking.Interfaces; using RoR2; using RoR2.UI; using System; using System.Collections; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Reflection; using System.Runtime.InteropServices; using System.Text.RegularExpressions; using UnityEngine; using UnityEngine.UI;
 namespace YoungNeji {
 public static partial class Playtest {
 /// <summary>

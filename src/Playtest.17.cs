@@ -114,7 +114,7 @@ namespace YoungNeji
                 var entry=Spawn("BeetleMaster",home+new Vector3(-3,0,3),0,false);
                 yield return new WaitForSeconds(1.5f);Wake(boss);Wake(enemy);Wake(entry);yield return new WaitForSeconds(.3f);
                 phase="stage-combat";hitIndices.Clear();hitTargets.Clear();duplicates=0;castStart=Time.time;
-                Log("STAGE_COMBAT difficulty="+Run.instance.selectedDifficulty+" player="+b.level+" enemy="+boss.level+" items=0 bodyDamage="+b.damage+" bossHealth="+boss.healthComponent.health+" stage="+SceneInfo.instance.sceneDef.cachedName);
+                Log("STAGE_COMBAT difficulty="+RoR2.Run.instance.selectedDifficulty+" player="+b.level+" enemy="+boss.level+" items=0 bodyDamage="+b.damage+" bossHealth="+boss.healthComponent.health+" stage="+SceneInfo.instance.sceneDef.cachedName);
                 weapon.SetNextState(new SixtyFourPalms());
                 yield return Record("64Palms-Stage-Gameplay",6.2f,false);
                 // If the boss is already destroyed, Unity's null check logs its HP as 0.

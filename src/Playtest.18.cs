@@ -57,7 +57,7 @@ public static partial class Playtest
             lastContact = Time.time - castStart;
         };
 
-        Log("LOADED difficulty=" + Run.instance.selectedDifficulty
+        Log("LOADED difficulty=" + RoR2.Run.instance.selectedDifficulty
             + " playerLevel=" + b.level
             + " monsterLevel=" + TeamManager.instance.GetTeamLevel(TeamIndex.Monster)
             + " items=0 radius=" + Tuning.PalmsRadius.Value

@@ -112,7 +112,7 @@ public static partial class Playtest
                     yield return new WaitForSeconds(.6f);
                 }
                 // Skin 0 logs the English title string and skin 1 the Japanese one.
-                Log("selection-skin=" + skin + " title=" + Language.GetString(skin == 0 ? "HENRY_NEJI_ENGLISH" : "HENRY_NEJI_JAPANESE"));
+                Log("selection-skin=" + skin + " title=" + Language.GetString(skin == 0 ? "NEJI_VOICELOADOUT_EN_NAME" : "NEJI_VOICELOADOUT_JP_NAME"));
             }
             // The body's skin is set back to index 0 before leaving, so later tests start from the
             // default skin.

@@ -181,7 +181,7 @@ namespace YoungNeji
             Time.captureFramerate = 0;
             var old = SceneInfo.instance;
             LogA("STAGE advancing to "+scene);
-            Run.instance.AdvanceStage(def);
+            RoR2.Run.instance.AdvanceStage(def);
             // Waits up to 90 one-second steps for a new, non-null SceneInfo to appear. The 8 s
             // after that lets spawning finish.
             for (int i = 0; i < 90 && (SceneInfo.instance == old || !SceneInfo.instance); i++) yield return new WaitForSeconds(1f);

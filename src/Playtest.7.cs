@@ -270,7 +270,7 @@ public static partial class Playtest {
     /// the weapon machine to its main state, so each scenario starts from the same pose.
     /// </summary>
     static void Reset() { d.move = Vector3.zero; d.sprint = d.attack = d.secondary = d.jump = d.utility = d.special = false; d.aim = Vector3.forward; d.stopAt = 4; SetFoot(b, home); weapon.SetNextStateToMain(); }
-    static CharacterBody Spawn(string name, Vector3 p, float health, bool pin) {
+    static CharacterBody Spawn(string name, Vector3 p, float health, bool pin = true) {
         // Summons the named master on the monster team regardless of team size limits.
         var m = new MasterSummon { masterPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/" + name), position = p, rotation = Quaternion.identity, teamIndexOverride = TeamIndex.Monster, ignoreTeamMemberLimit = true }.Perform();
         var cb = m.GetBody();

@@ -118,7 +118,7 @@ public static partial class Playtest
   yield return LanternCheck();
   Reset(); yield return new WaitForSeconds(.2f);
   var old = SceneInfo.instance.sceneDef; Log("STAGE advance from=" + old.cachedName + " to=golemplains");
-  Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("golemplains"));
+  RoR2.Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("golemplains"));
   yield return new WaitForSeconds(8f);
   // After the fixed 8 s, the loop waits up to 90 more one-second steps until a new scene is loaded
   // and the local user has a body, for at most 98 s in all.

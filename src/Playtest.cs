@@ -162,7 +162,7 @@ namespace YoungNeji
                     // has really changed.
                     var old = SceneInfo.instance.sceneDef;
                     Log("STAGE053 advancing from=" + old.cachedName);
-                    Run.instance.AdvanceStage(Run.instance.nextStageScene);
+                    RoR2.Run.instance.AdvanceStage(RoR2.Run.instance.nextStageScene);
                     yield return new WaitForSeconds(8f);
                     // After the fixed 8 s, polls once a second for up to 90 s until a SceneInfo
                     // exists with a different sceneDef and the first local user has a body. If it
@@ -204,7 +204,7 @@ namespace YoungNeji
                     b.baseRegen = 0f;
                     b.RecalculateStats();
                     b.healthComponent.health = b.maxHealth;
-                    Log("STAGE053 arrived=" + SceneInfo.instance.sceneDef.cachedName + " stageCount=" + Run.instance.stageClearCount + " body=" + b.GetInstanceID());
+                    Log("STAGE053 arrived=" + SceneInfo.instance.sceneDef.cachedName + " stageCount=" + RoR2.Run.instance.stageClearCount + " body=" + b.GetInstanceID());
                 }
                 // The cast index selects the mode. Cast 1 uses a 20-health wisp and a 2.6 s window
                 // (clear). Cast 3 jumps 0.85 s in with a 2.6 s window (cancel). Casts 0, 2 and 4
@@ -481,7 +481,7 @@ namespace YoungNeji
             // health next to the player's level, damage and Tier1 item count.
             var normal = Spawn("LemurianMaster", home + Vector3.forward * 1.8f, 0f, false);
             yield return new WaitForSeconds(3f);
-            Log("earlystage difficulty=" + Run.instance.selectedDifficulty + " playerLevel=" + b.level + " enemyLevel=" + normal.level + " enemyHealth=" + normal.maxHealth + " damage=" + b.damage + " items=" + b.inventory.GetTotalItemCountOfTier(ItemTier.Tier1));
+            Log("earlystage difficulty=" + RoR2.Run.instance.selectedDifficulty + " playerLevel=" + b.level + " enemyLevel=" + normal.level + " enemyHealth=" + normal.maxHealth + " damage=" + b.damage + " items=" + b.inventory.GetTotalItemCountOfTier(ItemTier.Tier1));
             d.attack = true;
             d.stopAt = 99;
             yield return Record("Earlystage-Combat02", 3f);

@@ -120,7 +120,7 @@ public static partial class Playtest {
 		// The BASELINE_CHECK file only changes the logged baseline flag; nothing in this method
 		// branches on it.
 		bool baseline = File.Exists(Path.Combine(Visual.Assets, "BASELINE_CHECK"));
-		Log("RELIABILITY baseline=" + baseline + " difficulty=" + Run.instance.selectedDifficulty + " level=" + b.level + " items=" + b.inventory.GetTotalItemCountOfTier(ItemTier.Tier1) + " radius=" + Tuning.PalmsRadius.Value + " inner=" + Tuning.PalmsInnerRadius.Value);
+		Log("RELIABILITY baseline=" + baseline + " difficulty=" + RoR2.Run.instance.selectedDifficulty + " level=" + b.level + " items=" + b.inventory.GetTotalItemCountOfTier(ItemTier.Tier1) + " radius=" + Tuning.PalmsRadius.Value + " inner=" + Tuning.PalmsInnerRadius.Value);
 		Reset();
 		CharacterBody enemy = Spawn("WispMaster", home + new Vector3(0f, 3f, 5f), 100000f, true);
 		yield return new WaitForSeconds(2f); Wake(enemy); yield return new WaitForSeconds(0.3f);

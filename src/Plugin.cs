@@ -62,6 +62,7 @@ namespace YoungNeji
             NejiAudio.Init();
             Combat.Init();
             WallRun.Install();
+            NejiLines.Install();
             // The content provider is only a subscription here. ContentManager invokes it after
             // Awake, when the statics set by Build already exist.
             Build(); ContentManager.collectContentPackProviders += add => add(new Provider()); gameObject.AddComponent<SelectionVoice>(); VoiceMigration04.Install(); Playtest.Init();
@@ -74,7 +75,7 @@ namespace YoungNeji
             LanguageAPI.Add("NEJI_SUBTITLE", "Caged Bird, Unbound");
             // Cloning Commando carries over its state machines, skill locator, motor and death
             // behaviour, which the lines below then modify.
-            body = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody"), "GarvedexYoungNejiBody");
+            body = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/CommandoBody"), "HenryYoungNejiBody");
             CharacterBody b = body.GetComponent<CharacterBody>();
             b.baseNameToken = "NEJI_NAME"; b.subtitleNameToken = "NEJI_SUBTITLE";
             // Sprint speed is the base speed times the multiplier, for example 7 × 1.45 = 10.15.

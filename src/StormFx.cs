@@ -518,7 +518,7 @@ namespace YoungNeji
         /// <summary>A stopped, world-space particle system with emission and shape off,
         /// optionally animated over a 5x4 flipbook.</summary>
         public static ParticleSystem Particles(Transform parent, string name, Material mat,
-            int max, bool flipbook)
+            int max, bool flipbook = false)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);

@@ -15,7 +15,6 @@ using System.Runtime.Serialization.Json;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Object = UnityEngine.Object;
 
 namespace YoungNeji
 {

@@ -217,10 +217,48 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+
+    /// <summary>A physics body: keeps its values (the engine's solver is not rebuilt, so nothing moves it).</summary>
     public class Rigidbody : Component
     {
         public Vector3 velocity, angularVelocity;
         public bool isKinematic, useGravity = true;
         public float mass = 1f;
+        public float drag, angularDrag = .05f, maxAngularVelocity = 7f, maxDepenetrationVelocity = 1E+32f, sleepThreshold = .005f;
+        public int solverIterations = 6, solverVelocityIterations = 1;
+        public RigidbodyInterpolation interpolation;
+        public CollisionDetectionMode collisionDetectionMode;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        /// <summary>Changes the velocity at once as the force would over one fixed step.</summary>
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            float m = Mathf.Max(mass, 1E-6f);
+            velocity += mode == ForceMode.VelocityChange ? force : mode == ForceMode.Impulse ? force / m
+                : mode == ForceMode.Acceleration ? force * Time.fixedDeltaTime : force / m * Time.fixedDeltaTime;
+        }
+    }
+
+    public struct SoftJointLimit
+    {
+        public float limit;
+    }
+
+    public class Joint : Component
+    {
+        public Rigidbody connectedBody;
+        public Vector3 anchor, axis = Vector3.right;
+        public bool autoConfigureConnectedAnchor = true, enableCollision, enablePreprocessing = true;
+    }
+
+    public class CharacterJoint : Joint
+    {
+        public Vector3 swingAxis = Vector3.up;
+        public SoftJointLimit lowTwistLimit, highTwistLimit, swing1Limit, swing2Limit;
+        public bool enableProjection;
+        public float projectionDistance = .1f, projectionAngle = 180f;
     }
 }

@@ -58,7 +58,15 @@ namespace UnityEngine
             behaviours.RemoveAll(b => !b);
         }
 
-        static IEnumerable<Behaviour> Live() => behaviours.ToList().Where(b => b && b.isActiveAndEnabled);
+        static readonly Dictionary<Type, int> order = new Dictionary<Type, int>();
+        /// <summary>A behaviour's place in the frame: its [DefaultExecutionOrder], 0 without one; ties keep their order.</summary>
+        static int Order(Behaviour b)
+        {
+            Type t = b.GetType();
+            if (!order.TryGetValue(t, out int o)) order[t] = o = t.GetCustomAttributes(typeof(DefaultExecutionOrder), true).OfType<DefaultExecutionOrder>().FirstOrDefault()?.order ?? 0;
+            return o;
+        }
+        static IEnumerable<Behaviour> Live() => behaviours.ToList().Where(b => b && b.isActiveAndEnabled).OrderBy(Order);
         static void StartNew()
         {
             foreach (var b in Live()) if (!b.started) { b.started = true; Messages.Send(b, "Start"); }
