@@ -155,7 +155,7 @@ namespace UnityEngine
             return d - r;
         }
 
-        /// <summary>Marches from origin along dir until the shape's distance falls to zero; a start inside is no hit.</summary>
+        /// <summary>Marches from origin along dir until the shape's distance falls to zero while approaching it; a start inside is no hit.</summary>
         internal static bool March(Collider c, Vector3 origin, Vector3 dir, float max, Func<Vector3, float> distance, out RaycastHit hit)
         {
             hit = default; dir = dir.normalized;
@@ -164,6 +164,8 @@ namespace UnityEngine
             for (int i = 0; i < 512 && t <= max; i++)
             {
                 float d = distance(origin + dir * t);
+                // Touching a surface while moving along or away from it is no hit: the march slides on.
+                if (d < Hit && d > 0f && distance(origin + dir * (t + .01f)) >= d - 1E-4f) { t += .02f; continue; }
                 if (d < Hit)
                 {
                     Vector3 at = origin + dir * t, surface = c.ClosestPoint(at);
