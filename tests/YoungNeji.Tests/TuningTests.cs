@@ -10,6 +10,13 @@ public class TuningTests
     public void InitWritesDefaultsAndReadsBackAnEditedValue()
     {
         string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "garvedex.YoungNeji.cfg");
+        try { Check(path); }
+        // Other tests play with the started plug-in's own settings.
+        finally { if (Plugin.instance) Tuning.Init(Plugin.instance.Config); }
+    }
+
+    static void Check(string path)
+    {
         Tuning.Init(new ConfigFile(path, true));
         string text = File.ReadAllText(path);
         Assert.Contains("[Rotation]", text);
