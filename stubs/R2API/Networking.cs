@@ -1,7 +1,7 @@
 // Replacement of R2API's networking (R2API cannot be had from a registry here): a message type is registered,
 // and sending a message writes it with a NetworkWriter, reads it back into a new instance of its type and calls
 // that instance's OnReceived. The host is the server and the only client, so the receiver is always here: a
-// message goes once to each destination named.
+// message goes once to each destination named. Delivered keeps each delivered message, for a host to print.
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
@@ -17,6 +17,8 @@ namespace R2API.Networking
     {
         internal static readonly HashSet<Type> messageTypes = new HashSet<Type>();
         internal static readonly ManualLogSource log = new ManualLogSource("R2API.Networking");
+        /// <summary>Each message delivered to its receiver, in order (the replacement's record a host can print).</summary>
+        public static readonly List<INetMessage> Delivered = new List<INetMessage>();
 
         /// <summary>Returns false when the type was registered already.</summary>
         public static bool RegisterMessageType<TMessage>() where TMessage : INetMessage, new() => messageTypes.Add(typeof(TMessage));
@@ -42,6 +44,7 @@ namespace R2API.Networking
             message.Serialize(writer);
             var received = (INetMessage)Activator.CreateInstance(type);
             received.Deserialize(new NetworkReader(writer.ToArray()));
+            NetworkingAPI.Delivered.Add(received);
             received.OnReceived();
         }
     }
