@@ -94,6 +94,7 @@ namespace YoungNeji
             if (Mathf.Abs(Normal.y) < .2f && Mathf.Asin(Mathf.Clamp(travel.y, -1f, 1f)) * Mathf.Rad2Deg < lowest)
                 travel = Vector3.ProjectOnPlane(travel, Vector3.up).normalized * Mathf.Cos(lowest * Mathf.Deg2Rad) + Vector3.up * Mathf.Sin(lowest * Mathf.Deg2Rad);
             TravelDirection = travel;
+            if (travel.y > 0f && motor.isGrounded) motor.Motor.ForceUnground();
             motor.velocity = travel * Tuning.WallSpeed.Value * body.moveSpeed / Mathf.Max(body.baseMoveSpeed, .01f) - Normal * Stick;
             return true;
         }

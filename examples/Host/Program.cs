@@ -3,8 +3,8 @@
 //   Host [--config DIR] [--skin N] [--monster NAME@x,y,z]... [--wall x,y,z@width,height,depth]... [STEP SECONDS]...
 // --skin N: the signed-in profile saved skin N for the survivor.
 // A STEP joins with '+' any of: forward back left right jump sprint primary secondary utility special, and
-// bullet or projectile (the first living monster fires one at the player 0.1 s into the step); any other word
-// (wait) presses nothing.
+// bullet, projectile or lethal (the first living monster fires a bullet, a fireball or a lethal bullet at the
+// player 0.1 s into the step); any other word (wait) presses nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,11 +85,11 @@ foreach (var (keys, seconds) in steps)
     var live = Effects(); var fx = new List<string>(); var clips = new List<string>();
     var visual = body ? body.modelLocator.modelTransform.GetComponentInChildren<YoungNeji.Visual>() : null;
     var shooter = foes.FirstOrDefault(f => f && f.healthComponent.alive);
-    if (shooter && body && (k.Contains("bullet") || k.Contains("projectile")))
+    if (shooter && body && (k.Contains("bullet") || k.Contains("projectile") || k.Contains("lethal")))
     {
         EngineLoop.Run(.1f);
         Vector3 aim = (body.corePosition - shooter.corePosition).normalized;
-        if (k.Contains("bullet")) new BulletAttack { owner = shooter.gameObject, weapon = shooter.gameObject, origin = shooter.corePosition, aimVector = aim, damage = 10f }.Fire();
+        if (!k.Contains("projectile")) new BulletAttack { owner = shooter.gameObject, weapon = shooter.gameObject, origin = shooter.corePosition, aimVector = aim, damage = k.Contains("lethal") ? 1e6f : 10f }.Fire();
         else ProjectileManager.instance.FireProjectile(LegacyResourcesAPI.Load<GameObject>("Prefabs/Projectiles/Fireball"), shooter.corePosition, Quaternion.LookRotation(aim), shooter.gameObject, 10f, 0f, false);
     }
     // Frame by frame, to list the clips the model plays and the mod's effect objects that become active.

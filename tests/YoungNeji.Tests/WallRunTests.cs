@@ -25,6 +25,18 @@ public class WallRunTests
     }
 
     [Fact]
+    public void WalkingIntoAWallWithJumpStillHeldFromTheGroundRunsUpIt()
+    {
+        var body = Game.Fresh();
+        Game.Wall(new Vector3(0, 5, 4), new Vector3(10, 10, 1));
+        Game.Hold("jump", 1.6f);
+        Assert.True(body.characterMotor.isGrounded);
+        Game.Hold("jump+forward", 1.2f);
+        Assert.True(body.GetComponent<WallRun>().Running);
+        Assert.True(body.footPosition.y > 2f, "foot " + body.footPosition);
+    }
+
+    [Fact]
     public void WithNoWallNearJumpAndForwardOnlyJump()
     {
         var body = Game.Fresh();
