@@ -252,7 +252,12 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (Transform child in transform.children.ToList()) child.gameObject.DestroyNow();
-            foreach (var c in components.ToList()) c.DestroyNow();
+            // Every component hears OnDisable, then OnDestroy, while its siblings can still be found.
+            var list = components.ToList();
+            foreach (var c in list) if (c is Behaviour b) b.Disable();
+            foreach (var c in list) if (c.awoken) Messages.Send(c, "OnDestroy");
+            foreach (var c in list) c.destroyed = true;
+            components.Clear();
             transform.SetParentRaw(null);
             destroyed = true;
             all.Remove(this);
@@ -289,7 +294,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Behaviour b && b.enabled && gameObject.activeCached && awoken) b.Disable();
+            if (this is Behaviour b) b.Disable();
             if (awoken) Messages.Send(this, "OnDestroy");
             destroyed = true;
             gameObject?.components.Remove(this);
@@ -298,7 +303,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool enabled_ = true;
+        [SerializeField] bool enabled_ = true;
         internal bool enabledCalled, started;
         public bool enabled
         {
