@@ -32,7 +32,6 @@ namespace BepInEx.Configuration
         readonly string path;
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         readonly Dictionary<(string, string), string> saved = new Dictionary<(string, string), string>();
-        public string ConfigFilePath => path;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {

@@ -82,7 +82,6 @@ namespace RoR2
     {
         static readonly List<SkillDef> skills = new List<SkillDef>();
         static readonly List<SkillFamily> families = new List<SkillFamily>();
-        public static IEnumerable<SkillDef> allSkillDefs => skills;
         public static IEnumerable<SkillFamily> allSkillFamilies => families;
 
         internal static void Init(IEnumerable<SkillDef> defs, IEnumerable<SkillFamily> skillFamilies)
@@ -95,7 +94,6 @@ namespace RoR2
     public static class EffectCatalog
     {
         static readonly List<EffectDef> defs = new List<EffectDef>();
-        public static IEnumerable<EffectDef> allEffectDefs => defs;
         internal static void Init(IEnumerable<EffectDef> effects) => defs.AddRange(effects);
     }
 
@@ -177,12 +175,6 @@ namespace EntityStates
     public static class EntityStateCatalog
     {
         static readonly List<Type> types = new List<Type>();
-        /// <summary>The state types the content packs registered.</summary>
-        public static IEnumerable<Type> stateTypes => types;
         internal static void Init(IEnumerable<Type> stateTypes) => types.AddRange(stateTypes);
-
-        /// <summary>A new state of the given type; null when it names none.</summary>
-        public static EntityState InstantiateState(SerializableEntityStateType serializableStateType) =>
-            serializableStateType.stateType != null ? (EntityState)Activator.CreateInstance(serializableStateType.stateType) : null;
     }
 }

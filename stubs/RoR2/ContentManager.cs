@@ -37,8 +37,6 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> items = new List<T>();
-        public int Count => items.Count;
-        public T this[int i] => items[i];
         public void Add(T[] assets) => items.AddRange(assets);
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();

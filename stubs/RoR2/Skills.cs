@@ -84,8 +84,6 @@ namespace RoR2
             }
         }
 
-        public bool IsReady() { var d = skillDef; return d && d.IsReady(this); }
-        public bool CanExecute() { var d = skillDef; return d && d.CanExecute(this); }
         public bool ExecuteIfReady()
         {
             var d = skillDef;

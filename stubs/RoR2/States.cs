@@ -102,7 +102,6 @@ namespace EntityStates
         public RoR2.InputBankTest inputBank => GetComponent<RoR2.InputBankTest>();
         public RoR2.HealthComponent healthComponent => GetComponent<RoR2.HealthComponent>();
         public RoR2.SkillLocator skillLocator => GetComponent<RoR2.SkillLocator>();
-        public RoR2.ModelLocator modelLocator => GetComponent<RoR2.ModelLocator>();
         public RoR2.TeamComponent teamComponent => GetComponent<RoR2.TeamComponent>();
 
         public virtual void OnEnter() { }

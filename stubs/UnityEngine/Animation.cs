@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's animation types (curves, gradients, the legacy Animation component,
-// Animator): the engine cannot be had here. Curves and gradients evaluate for real. The legacy Animation
+// Animator): the engine cannot be had here. Curves evaluate for real; gradients keep their keys. The legacy Animation
 // plays its clips simply: each frame the playing state's time advances by its speed, and the clip's
 // Transform curves are written onto the bones (no blending: Play and CrossFade switch at once), so a
 // model's pose follows its clip. The Animator keeps its values and animates nothing.
@@ -58,28 +58,13 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    /// <summary>Colour and alpha keys, blended linearly.</summary>
+    /// <summary>Colour and alpha keys (kept; nothing renders them).</summary>
     [Serializable]
     public class Gradient
     {
         public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys.ToArray(); this.alphaKeys = alphaKeys.ToArray(); }
-        public Color Evaluate(float t)
-        {
-            Color c = Blend(colorKeys.Select(k => (k.time, k.color)).ToArray(), t);
-            c.a = Blend(alphaKeys.Select(k => (k.time, new Color(0, 0, 0, k.alpha))).ToArray(), t).a;
-            return c;
-        }
-        static Color Blend((float time, Color value)[] keys, float t)
-        {
-            keys = keys.OrderBy(k => k.time).ToArray();
-            if (keys.Length == 0) return Color.white;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time) return Color.Lerp(keys[i - 1].value, keys[i].value, (t - keys[i - 1].time) / Mathf.Max(keys[i].time - keys[i - 1].time, 1E-6f));
-            return keys[keys.Length - 1].value;
-        }
     }
 
     /// <summary>A legacy clip: float curves bound to Transform properties ("localPosition.x", ...) by path.</summary>
@@ -126,7 +111,6 @@ namespace UnityEngine
         public bool enabled;
         public WrapMode wrapMode;
         public float length => clip ? clip.length : 0f;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         public static implicit operator bool(AnimationState s) => s != null;
         internal float ClipTime() => wrapMode == WrapMode.Loop ? Mathf.Repeat(time, Mathf.Max(length, 1E-6f)) : Mathf.Clamp(time, 0f, length);
     }
@@ -137,7 +121,6 @@ namespace UnityEngine
         public AnimationCullingType cullingType;
         public AnimationState this[string name] => states.FirstOrDefault(s => s.name == name);
         public IEnumerator GetEnumerator() => states.ToList().GetEnumerator();
-        public bool isPlaying => states.Any(s => s.enabled);
         public bool IsPlaying(string name) => this[name] is AnimationState s && s.enabled;
         public void AddClip(AnimationClip clip, string newName)
         {

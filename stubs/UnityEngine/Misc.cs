@@ -49,7 +49,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         public AsyncOperationHandle(TObject result) { Result = result; }
         public TObject Result { get; }
-        public bool IsDone => true;
         public TObject WaitForCompletion() => Result;
         public object Current => null;
         public bool MoveNext() => false;

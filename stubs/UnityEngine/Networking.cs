@@ -29,14 +29,8 @@ namespace UnityEngine.Networking
     {
         static uint lastId;
         internal static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
-        /// <summary>Marks the object as the local player's own (its behaviours' isLocalPlayer is true).</summary>
-        public bool localPlayerAuthority;
         /// <summary>The id given when the object woke or was spawned; empty before that (a prefab's).</summary>
         public NetworkInstanceId netId { get; private set; }
-        public bool isServer => true;
-        public bool isClient => true;
-        public bool hasAuthority => true;
-        public bool isLocalPlayer => localPlayerAuthority;
 
         internal void Assign()
         {
@@ -55,10 +49,6 @@ namespace UnityEngine.Networking
         NetworkIdentity identity;
         NetworkIdentity Identity => identity ? identity : identity = GetComponent<NetworkIdentity>();
         public NetworkInstanceId netId => Identity ? Identity.netId : default;
-        public bool isServer => true;
-        public bool isClient => true;
-        public bool hasAuthority => true;
-        public bool isLocalPlayer => Identity && Identity.isLocalPlayer;
     }
 
     public static class NetworkServer
@@ -88,23 +78,11 @@ namespace UnityEngine.Networking
         readonly BinaryWriter w;
         public NetworkWriter() { w = new BinaryWriter(stream, Encoding.UTF8); }
         public byte[] ToArray() => stream.ToArray();
-        public void Write(byte v) => w.Write(v);
-        public void Write(sbyte v) => w.Write(v);
-        public void Write(short v) => w.Write(v);
-        public void Write(ushort v) => w.Write(v);
         public void Write(int v) => w.Write(v);
         public void Write(uint v) => w.Write(v);
-        public void Write(long v) => w.Write(v);
-        public void Write(ulong v) => w.Write(v);
         public void Write(float v) => w.Write(v);
-        public void Write(double v) => w.Write(v);
-        public void Write(bool v) => w.Write(v);
-        public void Write(string v) { w.Write(v != null); if (v != null) w.Write(v); }
         public void Write(Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
-        public void Write(Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
         public void Write(NetworkInstanceId id) => w.Write(id.Value);
-        /// <summary>An object is written as its netId (0 for none or an object without one).</summary>
-        public void Write(GameObject go) { var id = go ? go.GetComponent<NetworkIdentity>() : null; w.Write(id ? id.netId.Value : 0u); }
     }
 
     /// <summary>Reads back, in the same order, what a NetworkWriter wrote.</summary>
@@ -112,21 +90,10 @@ namespace UnityEngine.Networking
     {
         readonly BinaryReader r;
         public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer ?? new byte[0]), Encoding.UTF8); }
-        public byte ReadByte() => r.ReadByte();
-        public sbyte ReadSByte() => r.ReadSByte();
-        public short ReadInt16() => r.ReadInt16();
-        public ushort ReadUInt16() => r.ReadUInt16();
         public int ReadInt32() => r.ReadInt32();
         public uint ReadUInt32() => r.ReadUInt32();
-        public long ReadInt64() => r.ReadInt64();
-        public ulong ReadUInt64() => r.ReadUInt64();
         public float ReadSingle() => r.ReadSingle();
-        public double ReadDouble() => r.ReadDouble();
-        public bool ReadBoolean() => r.ReadBoolean();
-        public string ReadString() => r.ReadBoolean() ? r.ReadString() : null;
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
-        public GameObject ReadGameObject() => NetworkServer.FindLocalObject(ReadNetworkId());
     }
 }

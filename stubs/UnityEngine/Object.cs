@@ -46,7 +46,6 @@ namespace UnityEngine
             GameObject.all.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components).Where(c => c && type.IsInstanceOfType(c)).Cast<Object>().ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone.Make(original, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             T copy = (T)Clone.Make(original, parent, t => t.SetParent(parent, worldPositionStays));
@@ -55,7 +54,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             (T)Clone.Make(original, parent, t => { t.SetParent(parent, false); t.SetPositionAndRotation(position, rotation); });
-        public static Object Instantiate(Object original) => Clone.Make(original, null, null);
 
         /// <summary>Field-by-field copy of a Unity object's serialized state into a fresh instance.</summary>
         internal static class Clone
@@ -161,7 +159,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, (Transform)null) { RefreshActive(); }
@@ -212,9 +209,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => components.FirstOrDefault(c => c && t.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && (!(c is Object o) || o); }
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type t) => components.Where(c => c && t.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             Subtree(includeInactive).SelectMany(g => g.components).Where(c => c && c is T).Cast<T>().ToArray();
@@ -229,8 +224,6 @@ namespace UnityEngine
             yield return this;
             foreach (Transform c in transform.children.ToList()) foreach (var g in c.gameObject.Subtree(includeInactive)) yield return g;
         }
-        public bool CompareTag(string t) => tag == t;
-        public static GameObject Find(string name) => all.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -279,10 +272,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public new string name { get => gameObject ? gameObject.name : ""; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -333,7 +323,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine(this, routine);
@@ -341,11 +330,7 @@ namespace UnityEngine
             c.Advance(null);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; coroutines.Remove(c); } }
         public void StopAllCoroutines() { foreach (var c in coroutines.ToList()) c.done = true; coroutines.Clear(); }
-        public void Invoke(string method, float time) => EngineLoop.Later(this, time, () => Messages.Send(this, method));
-        public void CancelInvoke() => EngineLoop.CancelLater(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -390,12 +375,10 @@ namespace UnityEngine
 
         public Transform parent { get => parent_; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parent_) t = t.parent_; return t; } }
-        public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public int GetSiblingIndex() => parent_ ? parent_.children.IndexOf(this) : 0;
         public void SetSiblingIndex(int i) { if (!parent_) return; parent_.children.Remove(this); parent_.children.Insert(Mathf.Clamp(i, 0, parent_.children.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t; t = t.parent_) if (t == p) return true; return false; }
         public Transform Find(string path)
         {
@@ -435,8 +418,6 @@ namespace UnityEngine
             get => parent_ ? parent_.TransformPoint(localPosition) : localPosition;
             set => localPosition = parent_ ? parent_.InverseTransformPoint(value) : value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -450,14 +431,7 @@ namespace UnityEngine
             Vector3 l = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(s.x != 0 ? l.x / s.x : 0, s.y != 0 ? l.y / s.y : 0, s.z != 0 ? l.z / s.z : 0);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 up) { Vector3 d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, up); }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Translate(Vector3 d) => position += rotation * d;
     }
 }

@@ -64,9 +64,7 @@ namespace UnityEngine
             public ParticleSystemAnimationType animation;
         }
         [SerializeField] internal Settings settings = new Settings();
-        bool playing;
         public int particleCount { get; private set; }
-        public bool isPlaying => playing;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -76,10 +74,8 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
 
-        public void Play() => playing = true;
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            playing = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
         public void Clear() => particleCount = 0;

@@ -16,8 +16,6 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] : "";
         /// <summary>Layer names as the game's project settings set them (the game stand-in fills them).</summary>
         public static readonly string[] names = Enumerable.Repeat("", 32).ToArray();
     }
@@ -27,8 +25,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public abstract class Collider : Component
@@ -36,10 +32,8 @@ namespace UnityEngine
         internal static readonly List<Collider> all = new List<Collider>();
         [SerializeField] bool enabled_ = true;
         public bool isTrigger;
-        public PhysicMaterial sharedMaterial, material;
         protected Collider() { all.Add(this); }
         public bool enabled { get => enabled_; set => enabled_ = value; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds { get { var c = WorldCenter(); var e = Extent(); return new Bounds(c, e * 2f); } }
         internal bool Live => this && enabled_ && gameObject.activeInHierarchy;
 
@@ -54,8 +48,6 @@ namespace UnityEngine
             float d = Distance(p);
             return d <= 0f ? p : p - Physics.Normal(this, p) * d;
         }
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Physics.March(this, ray.origin, ray.direction, maxDistance, p => Distance(p), out hit);
     }
 
     public class BoxCollider : Collider
@@ -102,7 +94,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         Bounds Local => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         internal override Vector3 WorldCenter() => transform.TransformPoint(Local.center);
         internal override Vector3 Extent() => Vector3.Scale(Local.extents, transform.lossyScale);
@@ -114,7 +105,6 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicMaterial : Object { }
 
     public static class Physics
     {
@@ -122,14 +112,12 @@ namespace UnityEngine
         public static bool queriesHitTriggers = true;
         public const int DefaultRaycastLayers = ~4;
         const float Hit = 1E-3f;
-        static readonly bool[,] ignoredLayers = new bool[32, 32];
-        static readonly HashSet<(Collider, Collider)> ignoredPairs = new HashSet<(Collider, Collider)>();
 
         public static void SyncTransforms() { }
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { ignoredLayers[a, b] = ignore; ignoredLayers[b, a] = ignore; }
-        public static bool GetIgnoreLayerCollision(int a, int b) => ignoredLayers[a, b];
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) { ignoredPairs.Add((a, b)); ignoredPairs.Add((b, a)); } else { ignoredPairs.Remove((a, b)); ignoredPairs.Remove((b, a)); } }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => ignoredPairs.Contains((a, b));
+        /// <summary>The stand-in's layer collision matrix ignores no pair of layers.</summary>
+        public static bool GetIgnoreLayerCollision(int a, int b) => false;
+        /// <summary>Nothing simulates contacts between colliders, so there is nothing to ignore.</summary>
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q) =>
             Collider.all.Where(c => c.Live && (mask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers)).ToList();
@@ -189,7 +177,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             First(RaycastAll(origin, direction, maxDistance, layerMask, q), out hit);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, q);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, maxDistance, layerMask, q, c => c.Distance);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Linecast(start, end, out _, layerMask, q);
@@ -197,7 +184,6 @@ namespace UnityEngine
             Raycast(start, end - start, out hit, (end - start).magnitude, layerMask, q);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             First(SphereCastAll(origin, radius, direction, maxDistance, layerMask, q), out hit);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hit, maxDistance, layerMask, q);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, maxDistance, layerMask, q, c => p => c.Distance(p) - radius);
         public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CapsuleCast(p1, p2, radius, direction, out _, maxDistance, layerMask, q);
@@ -212,8 +198,6 @@ namespace UnityEngine
             Candidates(layerMask, q).Where(c => CapsuleDistance(c, p0, p1, radius) < 0f).ToArray();
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             OverlapCapsule(start, end, radius, layerMask, q).Length > 0;
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, q).Length > 0;
     }
 }
 

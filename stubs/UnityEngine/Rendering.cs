@@ -90,10 +90,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture t) => Get(name, true).texture = t;
         public void SetTextureScale(string name, Vector2 s) => Get(name, true).scale = s;
         public void SetTextureOffset(string name, Vector2 o) => Get(name, true).offset = o;
-        public float GetFloat(string name) => Get(name, false)?.value.x ?? 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => Get(name, false)?.value ?? Vector4.zero;
-        public Vector4 GetVector(string name) => Get(name, false)?.value ?? Vector4.zero;
         public Texture GetTexture(string name) => Get(name, false)?.texture;
         public Vector2 GetTextureScale(string name) => Get(name, false)?.scale ?? Vector2.one;
         public Vector2 GetTextureOffset(string name) => Get(name, false)?.offset ?? Vector2.zero;
@@ -114,15 +111,12 @@ namespace UnityEngine
         public void Clear() => values.Clear();
         public void SetFloat(string name, float v) => values[name] = new Vector4(v, 0, 0, 0);
         public void SetColor(string name, Color c) => values[name] = c;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) ? v.x : 0f;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) ? v : Vector4.zero;
         internal void CopyTo(MaterialPropertyBlock other) { other.values.Clear(); foreach (var p in values) other.values[p.Key] = p.Value; }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -206,7 +200,6 @@ namespace UnityEngine
         public Color startColor, endColor;
         [SerializeField] List<Vector3> positions = new List<Vector3>();
         public void SetPosition(int i, Vector3 p) { while (positions.Count <= i) positions.Add(Vector3.zero); positions[i] = p; }
-        public Vector3 GetPosition(int i) => i < positions.Count ? positions[i] : Vector3.zero;
         public void SetPositions(Vector3[] ps) { positions = ps.ToList(); positionCount = ps.Length; }
     }
 
@@ -222,7 +215,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = .3f, farClipPlane = 1000f;
+        public float fieldOfView = 60f, nearClipPlane = .3f;
         public RenderTexture targetTexture;
         public RenderingPath renderingPath = RenderingPath.UsePlayerSettings;
         /// <summary>The enabled camera tagged MainCamera.</summary>
@@ -245,8 +238,7 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public LightType type = LightType.Point;
-        public float intensity = 1f, range = 10f;
-        public Color color = Color.white;
+        public float intensity = 1f;
     }
 
     public static class Graphics

@@ -114,7 +114,6 @@ namespace UnityEngine
         public static byte[] EncodeToPNG(this Texture2D tex) => tex.Png();
         /// <summary>There is no JPEG encoder here: the pixels are written as a PNG (nothing is rendered into them anyway).</summary>
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => tex.Png();
-        public static byte[] EncodeToJPG(this Texture2D tex) => tex.Png();
     }
 
     public class RenderTexture : Texture

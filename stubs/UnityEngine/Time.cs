@@ -28,11 +28,8 @@ namespace UnityEngine
     {
         static readonly List<Behaviour> behaviours = new List<Behaviour>();
         static readonly List<(Object target, float at)> destroys = new List<(Object, float)>();
-        static readonly List<(MonoBehaviour owner, float at, Action act)> later = new List<(MonoBehaviour, float, Action)>();
         internal static void Register(Behaviour b) => behaviours.Add(b);
         internal static void QueueDestroy(Object o, float t) => destroys.Add((o, Time.time + t));
-        internal static void Later(MonoBehaviour owner, float t, Action act) => later.Add((owner, Time.time + t, act));
-        internal static void CancelLater(MonoBehaviour owner) => later.RemoveAll(l => l.owner == owner);
 
         /// <summary>Plays frames until the given seconds of game time have passed.</summary>
         public static void Run(float seconds) { float end = Time.time + seconds - 1E-4f; while (Time.time < end) Step(); }
@@ -49,7 +46,6 @@ namespace UnityEngine
             Resume(y => y is WaitForFixedUpdate);
             StartNew();
             Each("Update");
-            foreach (var l in later.Where(l => l.at <= Time.time).ToList()) { later.Remove(l); if (l.owner) l.act(); }
             Resume(y => y == null || y is WaitForSeconds w && Time.time >= w.until || y is CustomYieldInstruction c && !c.keepWaiting);
             Each("LateUpdate");
             Each("OnGUI");
@@ -150,8 +146,6 @@ namespace UnityEngine
         /// <summary>Each line the engine logs, as the host prints it.</summary>
         public static Action<LogType, string> sink = (t, s) => Console.WriteLine("[" + t + "] " + s);
         public static void Log(object m) => sink(LogType.Log, m?.ToString());
-        public static void LogWarning(object m) => sink(LogType.Warning, m?.ToString());
-        public static void LogError(object m) => sink(LogType.Error, m?.ToString());
         public static void LogException(Exception e) => sink(LogType.Exception, e?.ToString());
     }
 }

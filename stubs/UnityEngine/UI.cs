@@ -49,15 +49,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     [Serializable]
     public class UnityEvent
     {
-        readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
+        /// <summary>Nothing adds a listener, so a click calls nothing.</summary>
+        public void Invoke() { }
     }
 }
 
