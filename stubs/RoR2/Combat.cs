@@ -40,19 +40,22 @@ namespace RoR2
         public TeamIndex teamIndex { get => teamIndexInternal; set => teamIndexInternal = value; }
     }
 
+    /// <summary>A game-wide component, made on first use on an object of its own that survives stage changes.</summary>
+    internal static class Singleton
+    {
+        internal static T Get<T>(ref T instance) where T : MonoBehaviour
+        {
+            if (!instance) { var g = new GameObject(typeof(T).Name); UnityEngine.Object.DontDestroyOnLoad(g); instance = g.AddComponent<T>(); }
+            return instance;
+        }
+    }
+
     /// <summary>Team levels: a body's level is its team's level.</summary>
     public class TeamManager : MonoBehaviour
     {
         static TeamManager instance_;
         readonly uint[] levels = { 1, 1, 1 };
-        public static TeamManager instance
-        {
-            get
-            {
-                if (!instance_) { var g = new GameObject("TeamManager"); DontDestroyOnLoad(g); instance_ = g.AddComponent<TeamManager>(); }
-                return instance_;
-            }
-        }
+        public static TeamManager instance => Singleton.Get(ref instance_);
         public uint GetTeamLevel(TeamIndex team) => team >= 0 && team < TeamIndex.Count ? levels[(int)team] : 1;
         public void SetTeamLevel(TeamIndex team, uint level)
         {
@@ -120,14 +123,7 @@ namespace RoR2
     public class GlobalEventManager : MonoBehaviour
     {
         static GlobalEventManager instance_;
-        public static GlobalEventManager instance
-        {
-            get
-            {
-                if (!instance_) { var g = new GameObject("GlobalEventManager"); DontDestroyOnLoad(g); instance_ = g.AddComponent<GlobalEventManager>(); }
-                return instance_;
-            }
-        }
+        public static GlobalEventManager instance => Singleton.Get(ref instance_);
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageDealtMessage> onClientDamageNotified;
         /// <summary>On-hit item effects: the stand-in has no item procs, so a hit changes nothing more.</summary>

@@ -22,16 +22,23 @@ namespace RoR2
 
 namespace EntityStates
 {
-    /// <summary>What the monster attacks share: a rest after firing, bullets and projectiles along the aim.</summary>
+    /// <summary>A monster attack fired on entry, then a rest (shorter with attack speed) before the main state.</summary>
+    public abstract class RestingAttack : BaseState
+    {
+        float duration;
+        protected void Rest(float seconds)
+        {
+            var b = characterBody;
+            if (b) b.SetAimTimer(seconds + 1f);
+            duration = seconds / Mathf.Max(.1f, attackSpeedStat);
+        }
+        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain(); }
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
+    }
+
+    /// <summary>What the monster attacks share: bullets and projectiles along the aim.</summary>
     internal static class MonsterAttack
     {
-        internal static float Rest(BaseState s, float attackSpeed, float duration)
-        {
-            var b = s.characterBody;
-            if (b) b.SetAimTimer(duration + 1f);
-            return duration / Mathf.Max(.1f, attackSpeed);
-        }
-
         internal static void Bullets(EntityState s, Ray aim, float damage, uint count, float radius, float spread, float proc, bool crit) =>
             new BulletAttack
             {
@@ -48,36 +55,30 @@ namespace EntityStates
 namespace EntityStates.Wisp1Monster
 {
     /// <summary>A burst of three ember bullets.</summary>
-    public class FireEmbers : BaseState
+    public class FireEmbers : RestingAttack
     {
-        float duration;
         public override void OnEnter()
         {
             base.OnEnter();
-            duration = MonsterAttack.Rest(this, attackSpeedStat, 1f);
+            Rest(1f);
             if (NetworkServer.active) MonsterAttack.Bullets(this, GetAimRay(), damageStat, 3, .15f, .5f, 1f, RollCrit());
         }
-        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
     }
 }
 
 namespace EntityStates.GolemMonster
 {
     /// <summary>A laser along laserDirection (else the aim) that blasts where it lands.</summary>
-    public class FireLaser : BaseState
+    public class FireLaser : RestingAttack
     {
         public Vector3 laserDirection;
-        float duration;
         public override void OnEnter() => On.EntityStates.GolemMonster.FireLaser.OnEnterChain(s => s.OnEnterOrig())(this);
         void OnEnterOrig()
         {
             base.OnEnter();
-            duration = MonsterAttack.Rest(this, attackSpeedStat, 2f);
+            Rest(2f);
             if (NetworkServer.active) Fire(GetAimRay());
         }
-        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
         void Fire(Ray aim)
         {
             Vector3 direction = laserDirection.sqrMagnitude > 0f ? laserDirection.normalized : aim.direction;
@@ -101,47 +102,40 @@ namespace EntityStates.GolemMonster
 namespace EntityStates.FlyingVermin.Weapon
 {
     /// <summary>One spit projectile.</summary>
-    public class Spit : BaseState
+    public class Spit : RestingAttack
     {
-        float duration;
         public override void OnEnter()
         {
             base.OnEnter();
-            duration = MonsterAttack.Rest(this, attackSpeedStat, 1f);
+            Rest(1f);
             if (NetworkServer.active) MonsterAttack.Projectile(this, "Prefabs/Projectiles/VerminSpit", GetAimRay(), damageStat, RollCrit());
         }
-        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
     }
 }
 
 namespace EntityStates.LemurianMonster
 {
     /// <summary>One fireball projectile.</summary>
-    public class FireFireball : BaseState
+    public class FireFireball : RestingAttack
     {
-        float duration;
         public override void OnEnter()
         {
             base.OnEnter();
-            duration = MonsterAttack.Rest(this, attackSpeedStat, 1f);
+            Rest(1f);
             if (NetworkServer.active) MonsterAttack.Projectile(this, "Prefabs/Projectiles/Fireball", GetAimRay(), damageStat, RollCrit());
         }
-        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
     }
 }
 
 namespace EntityStates.BeetleGuardMonster
 {
     /// <summary>A ground wave sent along the flat aim.</summary>
-    public class FireSunder : BaseState
+    public class FireSunder : RestingAttack
     {
-        float duration;
         public override void OnEnter()
         {
             base.OnEnter();
-            duration = MonsterAttack.Rest(this, attackSpeedStat, 1.5f);
+            Rest(1.5f);
             if (!NetworkServer.active) return;
             Ray aim = GetAimRay();
             Vector3 flat = Vector3.ProjectOnPlane(aim.direction, Vector3.up);
@@ -149,8 +143,6 @@ namespace EntityStates.BeetleGuardMonster
             Vector3 origin = body ? body.footPosition + Vector3.up * .5f : aim.origin;
             MonsterAttack.Projectile(this, "Prefabs/Projectiles/Sunder", new Ray(origin, flat.sqrMagnitude > 1E-6f ? flat : transform.forward), damageStat * 4f, RollCrit());
         }
-        public override void FixedUpdate() { base.FixedUpdate(); if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
     }
 }
 

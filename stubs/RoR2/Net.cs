@@ -8,14 +8,7 @@ namespace RoR2
     public class Console : MonoBehaviour
     {
         static Console instance_;
-        public static Console instance
-        {
-            get
-            {
-                if (!instance_) { var g = new GameObject("Console"); DontDestroyOnLoad(g); instance_ = g.AddComponent<Console>(); }
-                return instance_;
-            }
-        }
+        public static Console instance => Singleton.Get(ref instance_);
 
         public void SubmitCmd(NetworkUser sender, string cmd)
         {

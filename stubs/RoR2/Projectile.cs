@@ -175,14 +175,7 @@ namespace RoR2.Projectile
     public class ProjectileManager : MonoBehaviour
     {
         static ProjectileManager instance_;
-        public static ProjectileManager instance
-        {
-            get
-            {
-                if (!instance_) { var g = new GameObject("ProjectileManager"); DontDestroyOnLoad(g); instance_ = g.AddComponent<ProjectileManager>(); }
-                return instance_;
-            }
-        }
+        public static ProjectileManager instance => Singleton.Get(ref instance_);
 
         /// <summary>Spawns a copy of the projectile prefab owned by owner, on owner's team, with the damage given.</summary>
         public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit,
