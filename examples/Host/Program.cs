@@ -4,7 +4,8 @@
 // --skin N: the signed-in profile saved skin N for the survivor.
 // A STEP joins with '+' any of: forward back left right jump sprint primary secondary utility special, and
 // bullet, projectile or lethal (the first living monster fires a bullet, a fireball or a lethal bullet at the
-// player 0.1 s into the step); any other word (wait) presses nothing.
+// player 0.1 s into the step); any other word (wait) presses nothing. With no STEP the host stays at the main
+// menu for the plug-in's harness (the marker file Assets/RUN_TEST) until the plug-in quits.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,6 +37,13 @@ for (int i = 0; i < args.Length; i++)
 Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "YoungNeji.dll"));
 Console.WriteLine("config: " + Path.Combine(Paths.ConfigPath, YoungNeji.Plugin.Id + ".cfg"));
 ContentManager.LoadContent();
+// Without round steps: frames until the plug-in quits the application, for at most an hour of game time.
+if (steps.Count == 0)
+{
+    for (int frame = 0; frame < 60 * 3600 && !Application.quitRequested; frame++) EngineLoop.Step();
+    Console.WriteLine(Application.quitRequested ? "quit at " + Time.time.ToString("F1") + "s" : "no quit within an hour");
+    return;
+}
 var survivor = SurvivorCatalog.orderedSurvivorDefs.First(s => s.cachedName == "YoungNeji");
 var prefab = survivor.bodyPrefab.GetComponent<CharacterBody>();
 Console.WriteLine("survivor: " + Language.GetString(survivor.displayNameToken) + " (" + prefab.name + ") - " + Language.GetString(prefab.subtitleNameToken));

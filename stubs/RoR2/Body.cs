@@ -35,7 +35,7 @@ namespace RoR2
         public float baseDamage = 12f, levelDamage = 2.4f, baseAttackSpeed = 1f, baseCrit = 1f, baseArmor;
         public int baseJumpCount = 1;
         public float sprintingSpeedMultiplier = 1.45f;
-        [NonSerialized] public GameObject masterObject;
+        GameObject masterObject_;
         [NonSerialized] public float aimTimer;
 
         [SerializeField] bool sprinting;
@@ -59,15 +59,20 @@ namespace RoR2
             get { if (_bodyIndex == BodyIndex.None) _bodyIndex = BodyCatalog.FindBodyIndex(gameObject); return _bodyIndex; }
             set => _bodyIndex = value;
         }
-        public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
+        // As in the game, the body keeps its master and its own parts: they stay readable after they are destroyed.
+        public GameObject masterObject { get => masterObject_; set { masterObject_ = value; master = value ? value.GetComponent<CharacterMaster>() : null; } }
+        public CharacterMaster master { get; private set; }
+        Component[] parts;
+        void OnDestroy() => parts = GetComponents<Component>();
+        T Part<T>() where T : Component => this ? GetComponent<T>() : parts?.OfType<T>().FirstOrDefault();
         public Inventory inventory => master ? master.inventory : null;
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
-        public TeamComponent teamComponent => GetComponent<TeamComponent>();
-        public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
-        public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
-        public InputBankTest inputBank => GetComponent<InputBankTest>();
-        public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public ModelLocator modelLocator => GetComponent<ModelLocator>();
+        public HealthComponent healthComponent => Part<HealthComponent>();
+        public TeamComponent teamComponent => Part<TeamComponent>();
+        public CharacterMotor characterMotor => Part<CharacterMotor>();
+        public CharacterDirection characterDirection => Part<CharacterDirection>();
+        public InputBankTest inputBank => Part<InputBankTest>();
+        public SkillLocator skillLocator => Part<SkillLocator>();
+        public ModelLocator modelLocator => Part<ModelLocator>();
         public HurtBoxGroup hurtBoxGroup { get { var m = modelLocator; return m && m.modelTransform ? m.modelTransform.GetComponent<HurtBoxGroup>() : null; } }
         public HurtBox mainHurtBox { get { var g = hurtBoxGroup; return g ? g.mainHurtBox : null; } }
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);

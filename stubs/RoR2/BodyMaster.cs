@@ -37,10 +37,18 @@ namespace RoR2
             var team = body.teamComponent;
             if (team) team.teamIndex = teamIndex;
             bodyInstanceObject = go;
+            if (loadout != null) body.skinIndex = loadout.bodyLoadoutManager.GetSkinIndex(body.bodyIndex);
             body.RecalculateStats();
             var h = body.healthComponent;
             if (h) h.health = body.maxHealth;
             return body;
+        }
+
+        /// <summary>A new body, feet at footPosition, in place of the old one (the harness finds it by reflection).</summary>
+        public CharacterBody Respawn(Vector3 footPosition, Quaternion rotation, bool wasRevived)
+        {
+            if (bodyInstanceObject) Destroy(bodyInstanceObject);
+            return SpawnBody(footPosition, rotation);
         }
 
         /// <summary>A dead monster's master goes away; a player's stays for the run to handle.</summary>

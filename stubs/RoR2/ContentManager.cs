@@ -84,6 +84,7 @@ namespace RoR2.ContentManagement
         public static void LoadContent()
         {
             if (packs.Count > 0) return;
+            UnityEngine.AddressableAssets.Addressables.game = LegacyResourcesAPI.Addressable;
             var providers = new List<IContentPackProvider>();
             collectContentPackProviders?.Invoke(providers.Add);
             foreach (var provider in providers) Finish(provider.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));

@@ -2,8 +2,9 @@
 // here, so the first time the mod asks for one by path it is built as a plain prefab with the components the
 // mod reads, and kept under an inactive holder so it is never awake nor updated itself. Bodies are capsules
 // with health, team, motor, input, skills, state machines "Body" and "Weapon", a death behaviour and a model
-// with a hurtbox; monster masters spawn their monster body on the monster team; projectiles fly straight and
-// hit. The shapes and stats are plain round values, not the game's.
+// with a hurtbox (TargetDestructible, which the mod loads through Addressables, is such a body without a motor);
+// monster masters spawn their monster body on the monster team; projectiles fly straight and hit. The shapes and
+// stats are plain round values, not the game's.
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -40,8 +41,13 @@ namespace RoR2
             ["Golem"] = new Monster { radius = 1.2f, height = 4.4f, health = 480f, damage = 20f, attack = typeof(EntityStates.GolemMonster.FireLaser) },
             ["Lemurian"] = new Monster { radius = .8f, height = 2.2f, health = 80f, damage = 11f, attack = typeof(EntityStates.LemurianMonster.FireFireball) },
             ["Titan"] = new Monster { radius = 3f, height = 12f, champion = true, health = 2100f, damage = 40f, attack = typeof(EntityStates.TitanMonster.FireMegaLaser) },
+            ["VultureEgg"] = new Monster { radius = .8f, height = 1.6f, flies = true, health = 200f },
             ["ClayBruiser"] = new Monster { radius = 1f, height = 3f, health = 700f, damage = 20f, attack = typeof(EntityStates.ClayBruiser.Weapon.MinigunFire) },
         };
+
+        /// <summary>The game content that the mod loads through Addressables by its key; null for any other key.</summary>
+        internal static UnityEngine.Object Addressable(string key) =>
+            key == "RoR2/DLC4/sadism/common/TargetDestructible.prefab" ? Load<GameObject>("Prefabs/CharacterBodies/TargetDestructible") : null;
 
         static GameObject holder;
         static readonly Dictionary<string, UnityEngine.Object> loaded = new Dictionary<string, UnityEngine.Object>();
@@ -58,6 +64,7 @@ namespace RoR2
             string name = path.Substring(path.LastIndexOf('/') + 1);
             if (path == "Prefabs/CharacterBodies/CommandoBody") return Body("CommandoBody", .5f, 1.82f, false, LayerIndex.playerBody, 110f, 12f, false, null, null);
             if (path == "Prefabs/CharacterDisplays/CommandoDisplay") return Display("CommandoDisplay");
+            if (path == "Prefabs/CharacterBodies/TargetDestructible") return Body(name, .5f, 1f, true, LayerIndex.enemyBody, 100f, 0f, false, null, null);
             if (path.StartsWith("Prefabs/CharacterBodies/") && name.EndsWith("Body") && monsters.TryGetValue(name.Substring(0, name.Length - 4), out var m))
                 return Body(name, m.radius, m.height, m.flies, LayerIndex.enemyBody, m.health, m.damage, m.champion, m.attack, m.machine);
             if (path.StartsWith("Prefabs/CharacterMasters/") && name.EndsWith("Master") && monsters.ContainsKey(name.Substring(0, name.Length - 6)))
@@ -98,10 +105,11 @@ namespace RoR2
         static GameObject Body(string name, float radius, float height, bool flies, LayerIndex layer, float health, float damage, bool champion, Type attack, string attackMachine)
         {
             var go = Prefab(name);
+            string bare = name.EndsWith("Body") ? name.Substring(0, name.Length - 4) : name;
             go.layer = layer.intVal;
             go.AddComponent<NetworkIdentity>();
             var body = go.AddComponent<CharacterBody>();
-            body.baseNameToken = name.Substring(0, name.Length - 4).ToUpperInvariant() + "_BODY_NAME";
+            body.baseNameToken = bare.ToUpperInvariant() + "_BODY_NAME";
             body.baseMaxHealth = health; body.levelMaxHealth = health * .3f; body.baseDamage = damage; body.levelDamage = damage * .2f;
             body.isChampion = champion;
             go.AddComponent<TeamComponent>();
@@ -117,7 +125,7 @@ namespace RoR2
             body.aimOriginTransform = Child(go, "AimOrigin", Vector3.up * height * .3f).transform;
 
             var modelBase = Child(go, "ModelBase", Vector3.down * height * .5f);
-            var model = Child(modelBase, "mdl" + name.Substring(0, name.Length - 4), Vector3.zero);
+            var model = Child(modelBase, "mdl" + bare, Vector3.zero);
             var locator = go.AddComponent<ModelLocator>();
             locator.modelTransform = model.transform;
             go.AddComponent<CharacterDirection>().targetTransform = modelBase.transform;

@@ -140,8 +140,7 @@ namespace RoR2
             master.bodyPrefab = BodyCatalog.GetBodyPrefab(bodyIndex);
             master.loadout = new Loadout();
             user.networkLoadout.CopyLoadout(master.loadout);
-            var body = master.SpawnBody(foot, Quaternion.identity);
-            if (body) body.skinIndex = master.loadout.bodyLoadoutManager.GetSkinIndex(bodyIndex);
+            master.SpawnBody(foot, Quaternion.identity);
         }
     }
 

@@ -1,7 +1,8 @@
 // Stand-in for smaller parts of the Unity engine (Application, Screen, Cursor, execution order, Addressables,
 // the profiler's recorders): the engine cannot be had here. Application.Quit only sets a flag a host can
-// read; the screen is 1920x1080; Addressables hands out, for each key, one blank placeholder asset named
-// after it, since the game's art is not rebuilt; the profiler records nothing.
+// read; the screen is 1920x1080; Addressables hands out the game's content that the game's stand-in builds
+// and, for any other key, one blank placeholder asset named after it, since the game's art is not rebuilt;
+// the profiler records nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -65,13 +66,16 @@ namespace UnityEngine.AddressableAssets
         static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
         static GameObject holder;
 
-        /// <summary>One blank placeholder per key and type, named after the key; a GameObject one is kept
-        /// under an inactive holder, so it never wakes.</summary>
+        /// <summary>The game's own content by key, which the game's stand-in builds (set when the game loads).</summary>
+        internal static Func<string, Object> game;
+
+        /// <summary>The game's content for the key, else one blank placeholder per key and type, named after the
+        /// key; a GameObject one is kept under an inactive holder, so it never wakes.</summary>
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
             string name = key?.ToString() ?? "";
             if (!loaded.TryGetValue((name, typeof(TObject)), out var asset) || !asset)
-                loaded[(name, typeof(TObject))] = asset = Make(typeof(TObject), name);
+                loaded[(name, typeof(TObject))] = asset = game?.Invoke(name) is TObject content ? (Object)(object)content : Make(typeof(TObject), name);
             return new AsyncOperationHandle<TObject>((TObject)(object)asset);
         }
 
