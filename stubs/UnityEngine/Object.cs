@@ -97,7 +97,9 @@ namespace UnityEngine
                 return n;
             }
 
-            internal static object New(Type t) => Activator.CreateInstance(t, true);
+            /// <summary>A fresh instance; a type without a parameterless constructor (AnimationCurve) is made bare, its fields copied after.</summary>
+            internal static object New(Type t) => t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
 
             static FieldInfo[] Fields(Type t)
             {
