@@ -514,6 +514,7 @@ namespace YoungNeji
         RoR2.HealthComponent Target()
         {
             // Null unless one of the body's state machines is in SixtyFourPalms.
+            if (!body) return null;
             foreach (var m in body.GetComponents<RoR2.EntityStateMachine>())
                 if (m.state is SixtyFourPalms p) return p.CurrentTarget;
             return null;
