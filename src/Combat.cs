@@ -304,7 +304,7 @@ public class Rotation : NejiState {
             next+=Mathf.Max(.1f,Tuning.RotationInterval.Value);var hit=new HashSet<HealthComponent>();
             foreach(var c in Physics.OverlapSphere(characterBody.corePosition,Tuning.RotationRadius.Value,LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide)){
                 // hit.Add ensures a body with several hurtboxes takes at most one hit per tick.
-                var hb=c.GetComponent<HurtBox>();if(hb&&Environmental053.ContactTarget(characterBody,hb.healthComponent)&&hit.Add(hb.healthComponent)&&Combat.ClearLine(characterBody.corePosition,hb.transform.position))
+                var hb=c.GetComponent<HurtBox>();if(hb&&Environmental053.ContactTarget(characterBody,hb.healthComponent)&&!hit.Contains(hb.healthComponent)&&Combat.ClearLine(characterBody.corePosition,hb.transform.position)&&hit.Add(hb.healthComponent))
                     Combat.Damage(characterBody,hb.healthComponent,damageStat*Tuning.RotationDamage.Value,Combat.RotationProc,hb.transform.position,"rotation");
             }
         }

@@ -94,6 +94,21 @@ public class CombatJobTests
     }
 
     [Fact]
+    public void RotationStrikesAFoeThroughAHurtBoxInViewWhenItsFirstIsBehindAWall()
+    {
+        var body = Survivor();
+        var foe = Game.Spawn("GolemMaster", new Vector3(0, 0, 3)).healthComponent;
+        Game.Wall(new Vector3(0, 1, 1.8f), new Vector3(3, 10, .2f));
+        var side = new GameObject("HurtBox") { layer = LayerIndex.entityPrecise.intVal };
+        side.transform.SetParent(foe.body.modelLocator.modelTransform, false);
+        side.transform.position = body.corePosition + Vector3.left * 2;
+        side.AddComponent<SphereCollider>().radius = .5f;
+        side.AddComponent<HurtBox>().healthComponent = foe;
+        Game.Hold("secondary", .1f);
+        Assert.Equal(body.damage * Tuning.RotationDamage.Value, foe.fullHealth - foe.health, 0);
+    }
+
+    [Fact]
     public void RotationRejectsABulletAndAFireballAndStrikesTheShooterBack()
     {
         var body = Survivor();
