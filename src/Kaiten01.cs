@@ -324,7 +324,7 @@ namespace YoungNeji {
         // Chips start at 0.85 times RH, flung outward, swirled 3 to 6 m/s sideways and thrown up
         // 1.5 to 3.2 m/s before gravity pulls them back.
         ep.position = groundPoint + d*RH*0.85f + Vector3.up*0.1f;
-        ep.velocity = d*Random.Range(2,4) + tg*Random.Range(3,6) + Vector3.up*Random.Range(1.5f,3.2f);
+        ep.velocity = d*Random.Range(2f,4f) + tg*Random.Range(3f,6f) + Vector3.up*Random.Range(1.5f,3.2f);
         var cc=Random.Range(.3f,.5f); ep.startColor=new Color(cc*1.1f,cc,cc*.85f,1);
         chips.Emit(ep,1);
       }
