@@ -535,6 +535,9 @@ namespace YoungNeji
             if (!animator) { Destroy(this); return; }
             // The prior speed is kept so it can be restored after 0.09 s.
             speed = animator.speed;
+            // An earlier freeze still running on this animator holds the real speed.
+            foreach (HitStop01 o in GetComponents<HitStop01>())
+                if (o != this && o.animator == animator && o.until > 0f) speed = o.speed;
             animator.speed = 0f;
             until = Time.time + 0.09f;
         }

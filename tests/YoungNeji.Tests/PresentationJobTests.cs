@@ -152,6 +152,19 @@ public class PresentationJobTests
     }
 
     [Fact]
+    public void TwoHitStopsOverlappingOnOneAnimatorLeaveItRunningAtItsSpeed()
+    {
+        Game.Fresh();
+        var animator = new GameObject("Model").AddComponent<Animator>();
+        animator.gameObject.AddComponent<HitStop01>().animator = animator;
+        EngineLoop.Run(.05f);
+        animator.gameObject.AddComponent<HitStop01>().animator = animator;
+        EngineLoop.Run(.3f);
+        Assert.Equal(1f, animator.speed);
+        Object.Destroy(animator.gameObject);
+    }
+
+    [Fact]
     public void TheByakuganDrawsFoesInRangeDimmedOutOfSightAndCountsTheirPoints()
     {
         Game.Fresh();
