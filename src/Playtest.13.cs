@@ -56,7 +56,7 @@ namespace YoungNeji {
                 while(Time.time<until){ if(b.GetComponent<NejiBody>().rotating){samples++;if(!b.GetComponentsInChildren<RotationVisualRC02>().Any(x=>x.Visible))missing++;} yield return null;}
                 // Passes 2, 6, 10, … interrupt with Substitution instead of releasing the
                 // secondary.
-                if(i==23)yield return Record("Rotation-Air-RC02",.6f); if(i%4==2)weapon.SetNextState(new Substitution());else d.secondary=false;yield return new WaitForSeconds(.05f);}
+                if(i==19)yield return Record("Rotation-Air-RC02",.6f); if(i%4==2)weapon.SetNextState(new Substitution());else d.secondary=false;yield return new WaitForSeconds(.05f);}
             Reset();yield return new WaitForSeconds(.25f); Log("RC02_STRESS samples="+samples+" missing="+missing+" remainingVisuals="+b.GetComponentsInChildren<RotationVisualRC02>().Length+" rotating="+b.GetComponent<NejiBody>().rotating);
             b.inventory.RemoveItem(RoR2Content.Items.Syringe.itemIndex,20);b.inventory.RemoveItem(RoR2Content.Items.Hoof.itemIndex,5);TeamManager.instance.SetTeamLevel(TeamIndex.Player,1);yield return new WaitForSeconds(.3f);b.RecalculateStats();
             // Flyers spawn 3 units up; the Titan spawns 18 ahead and the rest 8. Up to three

@@ -42,7 +42,7 @@ namespace YoungNeji
                 if(i%4==0)Feedback.Owned(b,4,0,null);
                 float stop=Time.time+(i==22?3.8f:.08f+(i%3)*.04f);
                 while(Time.time<stop){if(b.GetComponent<NejiBody>().rotating){samples++;if(!b.GetComponentsInChildren<RotationVisualRC02>().Any(x=>x.Visible))missed++;}yield return null;}
-                if(i==23)yield return Record("Rotation-Air-RC02",.6f);
+                if(i==19)yield return Record("Rotation-Air-RC02",.6f);
                 if(i%4==2)weapon.SetNextState(new Substitution());else d.secondary=false;yield return new WaitForSeconds(.05f);
             }
             Reset();yield return new WaitForSeconds(.25f);Log("RC02_STRESS samples="+samples+" missing="+missed+" remainingVisuals="+b.GetComponentsInChildren<RotationVisualRC02>().Length+" rotating="+b.GetComponent<NejiBody>().rotating);
