@@ -50,6 +50,7 @@ public static partial class Playtest
             }
         }
         b.skinIndex = 0;
+        b.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin(0);
         Capture(Path.Combine(Root, "Model.png"), false);
         Reset();
 
