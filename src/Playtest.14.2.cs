@@ -24,7 +24,7 @@ namespace YoungNeji
             string[] cases = File.Exists(Path.Combine(Visual.Assets, "TERRAIN_ONLY")) ? new string[0] : new[] { "gap-en", "late-gap-jp", "sealed-wall", "mixed-final" };
             foreach (string c in cases)
             {
-                Reset(); yield return new WaitForSeconds(.3f); phase = c; b.skinIndex = (uint)(c.EndsWith("jp") ? 1 : 0); hitIndices.Clear(); hitTargets.Clear(); duplicates = 0;
+                Reset(); yield return new WaitForSeconds(.3f); phase = c; b.skinIndex = (uint)(c.EndsWith("jp") ? 1 : 0); hitIndices.Clear(); hitTargets.Clear(); duplicates = 0; lastContact = 0;
                 CharacterBody f = Spawn("WispMaster", home + new Vector3(0, 3, 5), c == "mixed-final" ? 20 : 100000f, true);
                 var all = new List<CharacterBody> { f }; CharacterBody wall = null; GameObject block = null;
                 if (c == "sealed-wall" || c == "mixed-final") { wall = Spawn("WispMaster", home + new Vector3(12, 6, 3), 100000f, true); all.Add(wall); }
@@ -70,7 +70,7 @@ namespace YoungNeji
                 for (int x = -12; x <= 12 && !found; x += 4)
                     for (int z = -12; z <= 12 && !found; z += 4)
                     {
-                        Vector3 origin = home + new Vector3(x, -20, z);
+                        Vector3 origin = home + new Vector3(x, 20, z);
                         RaycastHit h;
                         if (Physics.Raycast(origin, Vector3.down, out h, 1000, LayerIndex.world.mask) && h.normal.y > .85f && Combat.Safe(b, h.point + Vector3.up * .08f, false)) { spawnPoint = h.point + Vector3.up * .08f; found = true; }
                     }

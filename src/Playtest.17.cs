@@ -39,7 +39,7 @@ namespace YoungNeji
             foreach(string c in cases){
                 Reset();yield return new WaitForSeconds(.3f);
                 // Cases ending in "jp" use skin index 1 and all others use 0.
-                phase=c;b.skinIndex=(uint)(c.EndsWith("jp")?1:0);hitIndices.Clear();hitTargets.Clear();duplicates=0;
+                phase=c;b.skinIndex=(uint)(c.EndsWith("jp")?1:0);hitIndices.Clear();hitTargets.Clear();duplicates=0;lastContact=0;
                 var enemy=Spawn("WispMaster",home+new Vector3(0,3,5),c=="mixed-final"?20:100000,true);
                 var bodies=new List<CharacterBody>{enemy}; CharacterBody second=null; GameObject cover=null;
                 // Only the sealed-wall and mixed-final cases add a second wisp, placed 12 units to
@@ -104,7 +104,7 @@ namespace YoungNeji
             Log("WAVY_SURFACE travel="+Vector3.Distance(start,b.footPosition)+" delta="+(b.footPosition-start).ToString("F3")+" safe="+Combat.Safe(b,b.footPosition,false));UnityEngine.Object.Destroy(wavy);Reset();yield return new WaitForSeconds(.3f);
             // The search scans a 7 by 7 grid spaced 4 apart and keeps the first downward hit whose
             // normal y exceeds 0.85 and that Combat.Safe accepts.
-            Vector3 pos=home; bool found=false; for(int x=-12;x<=12&&!found;x+=4)for(int z=-12;z<=12&&!found;z+=4)if(Physics.Raycast(home+new Vector3(x,-20,z),Vector3.down,out RaycastHit h,1000,LayerIndex.world.mask)&&h.normal.y>.85f&&Combat.Safe(b,h.point+Vector3.up*.08f,false)){pos=h.point+Vector3.up*.08f;found=true;}
+            Vector3 pos=home; bool found=false; for(int x=-12;x<=12&&!found;x+=4)for(int z=-12;z<=12&&!found;z+=4)if(Physics.Raycast(home+new Vector3(x,20,z),Vector3.down,out RaycastHit h,1000,LayerIndex.world.mask)&&h.normal.y>.85f&&Combat.Safe(b,h.point+Vector3.up*.08f,false)){pos=h.point+Vector3.up*.08f;found=true;}
             if(!found){Log("STAGE_COMBAT no suitable ground fixture; not tested");}
             else{SetFoot(b,pos); yield return new WaitForSeconds(.4f);
                 // Home moves to the real standing point so the spawns below sit around it.
