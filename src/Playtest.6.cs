@@ -391,7 +391,7 @@ namespace YoungNeji
                             d = b.gameObject.AddComponent<Probe>();
                             d.body = b;
                             weapon = b.GetComponents<EntityStateMachine>().First(x => x.customName == "Weapon");
-                            b.baseMaxHealth = 100000; b.RecalculateStats(); b.healthComponent.health = b.maxHealth;
+                            b.baseCrit = 0; b.baseMaxHealth = 100000; b.RecalculateStats(); b.healthComponent.health = b.maxHealth;
                             home = b.footPosition;
                             yield return new WaitForSeconds(1.0f);
                             ClearA(); ResetA(home); yield return new WaitForSeconds(0.5f);
