@@ -32,7 +32,7 @@ public static class ReflectSparks01
             var v = Vector3.ProjectOnPlane(Random.onUnitSphere, normal).normalized;
             p.position = at;
             // Speed is 8 to 15 across the plane plus 0.5 to 3 along the normal.
-            p.velocity = v * Random.Range(8, 15) + normal * Random.Range(0.5f, 3f);
+            p.velocity = v * Random.Range(8f, 15f) + normal * Random.Range(0.5f, 3f);
             p.startSize = Random.Range(0.09f, 0.18f);
             p.startLifetime = Random.Range(0.16f, 0.3f);
             // Every third spark (k = 0, 3, …, 21), 8 of the 22, is white; the rest are pale cyan.
