@@ -327,9 +327,9 @@ public class Visual : MonoBehaviour {
         if (dead || !body.healthComponent.alive) { if(!dead) BeginDeath(); return; }
         // oldJumps keeps up during the special, so jumps made then are not replayed afterwards as
         // additional jumps.
-        if (skillOverride || body.GetComponent<NejiBody>()&&body.GetComponent<NejiBody>().barrage) { oldJumps=m.jumpCount; return; } // The special owns the model.
+        if (skillOverride || body.GetComponent<NejiBody>()&&body.GetComponent<NejiBody>().barrage) { oldJumps=m.jumpCount; if (landed) airMin=0; return; } // The special owns the model.
         var wall = body.GetComponent<WallRun>();
-        if (wall && wall.Running) { WallPose(wall,m); return; }
+        if (wall && wall.Running) { if (landed) airMin=0; WallPose(wall,m); return; }
         // Leaving the wall resets the offset and tilt the wall pose put on the model.
         if (wallPose) { wallPose=false; transform.localRotation=Quaternion.identity; transform.localPosition=Vector3.zero; lastStep=-1; }
         // Only jumps after the first count, since the first jump is handled as leaving the ground

@@ -687,11 +687,19 @@ namespace YoungNeji
             if (skillOverride || nejiBody && nejiBody.barrage)
             {
                 oldJumps = motion.Jumps;
+                if (landed)
+                {
+                    airMin = 0f;
+                }
                 return;
             }
             WallRun wall = body.GetComponent<WallRun>();
             if (wall && wall.ViewRunning)
             {
+                if (landed)
+                {
+                    airMin = 0f;
+                }
                 WallPose(wall, motor);
                 return;
             }
