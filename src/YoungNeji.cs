@@ -143,7 +143,7 @@ if(input)Destroy(input);var t=new Texture2D(128,64,TextureFormat.RGBA32,false){n
 		/// loop. U repeats every 24 steps. Because LateUpdate scales the ring by radius/4, the
 		/// outer edge lands on the radius: a radius of 5 gives scale 1.25 and an outer edge at 5.
 		/// </summary>
-		static Mesh ReachMesh(){var m=new Mesh();var v=new Vector3[192];var u=new Vector2[192];var c=new Color[192];var t=new int[576];for(int i=0;i<96;i++){float a=i*Mathf.PI*2/96;for(int j=0;j<2;j++){int k=i*2+j;float r=j==0?3.5f:4;v[k]=new Vector3(Mathf.Cos(a)*r,-.7f,Mathf.Sin(a)*r);u[k]=new Vector2(Mathf.Repeat(i/24f,1),j==0?.25f:.8f);c[k]=new Color(.1f,.65f,1,j==0?.13f:.27f);}int q=i*6,p=i*2,n=((i+1)%96)*2;t[q]=p;t[q+1]=n;t[q+2]=p+1;t[q+3]=p+1;t[q+4]=n;t[q+5]=n+1;}m.vertices=v;m.uv=u;m.colors=c;m.triangles=t;m.RecalculateBounds();return m;}
+		static Mesh ReachMesh(){var m=new Mesh();var v=new Vector3[384];var u=new Vector2[384];var c=new Color[384];var t=new int[576];for(int i=0;i<96;i++){for(int e=0;e<2;e++){float a=((i+e)%96)*Mathf.PI*2/96;for(int j=0;j<2;j++){int k=i*4+e*2+j;float r=j==0?3.5f:4;v[k]=new Vector3(Mathf.Cos(a)*r,-.7f,Mathf.Sin(a)*r);u[k]=new Vector2((i%24+e)/24f,j==0?.25f:.8f);c[k]=new Color(.1f,.65f,1,j==0?.13f:.27f);}}int q=i*6,p=i*4,n=p+2;t[q]=p;t[q+1]=n;t[q+2]=p+1;t[q+3]=p+1;t[q+4]=n;t[q+5]=n+1;}m.vertices=v;m.uv=u;m.colors=c;m.triangles=t;m.RecalculateBounds();return m;}
  void Start(){born=Time.time;
 // Variants 3, 1 and 2 add their own component and return, leaving mesh null. LateUpdate then does
 // nothing, and the added component draws, fades and destroys the object itself.
