@@ -493,7 +493,7 @@ public static class CounterRules
 	/// </summary>
 	public static float Amount(CharacterBody attacker, DamageInfo incoming)
 	{
-		float incomingDamage = incoming.damage * (float)(incoming.crit ? 2 : 1);
+		float incomingDamage = incoming.damage * (incoming.crit ? 2 : 1);
 		float floor = 0f;
 		if (attacker.bodyIndex == BodyCatalog.FindBodyIndex("WispBody"))
 		{
@@ -598,9 +598,9 @@ public class FinalChakra : MonoBehaviour
 			finalChakra.arcs[i] = lineRenderer;
 			for (int j = 0; j < 32; j++)
 			{
-				float angle = (float)j * 3.1415927f * 2f / 32f;
-				float ringRadius = (0.65f + (float)i * 0.16f) * Mathf.Clamp(scale, 0.8f, 2f);
-				lineRenderer.SetPosition(j, new Vector3(Mathf.Cos(angle) * ringRadius, Mathf.Sin(angle) * ringRadius, (float)i * 0.58f));
+				float angle = j * Mathf.PI * 2f / 32f;
+				float ringRadius = (0.65f + i * 0.16f) * Mathf.Clamp(scale, 0.8f, 2f);
+				lineRenderer.SetPosition(j, new Vector3(Mathf.Cos(angle) * ringRadius, Mathf.Sin(angle) * ringRadius, i * 0.58f));
 			}
 		}
 		for (int k = 0; k < 3; k++)
@@ -613,7 +613,7 @@ public class FinalChakra : MonoBehaviour
 			wakeObject.AddComponent<MeshRenderer>().sharedMaterial = finalChakra.mat;
 			// The three wake layers narrow (2.1, 1.7, 1.3), lengthen (5.5, 6.1, 6.7) and turn 0,
 			// 53 and 106 degrees about forward.
-			wakeObject.transform.localScale = new Vector3(2.1f - (float)k * 0.4f, 2.1f - (float)k * 0.4f, 5.5f + (float)k * 0.6f);
+			wakeObject.transform.localScale = new Vector3(2.1f - k * 0.4f, 2.1f - k * 0.4f, 5.5f + k * 0.6f);
 			wakeObject.transform.localRotation = Quaternion.Euler(0f, 0f, k * 53);
 		}
 		root.AddComponent<FinalStreaksRC02>().material = finalChakra.mat;

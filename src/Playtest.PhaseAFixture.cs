@@ -493,7 +493,7 @@ namespace YoungNeji
         }
 
         // ===================================================================
-        // Pass 4: rotation against a live spitting target at close and medium
+        // Rotation against a live spitting target at close and medium
         // range, then idle and rotation frame-rate measurements.
         // ===================================================================
         static string Root { get { return Path.Combine(Visual.Assets, "TestEvidence"); } }
