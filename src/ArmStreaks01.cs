@@ -60,17 +60,17 @@ public class ArmStreaks01 : MonoBehaviour
             var fwd = body.characterDirection ? body.characterDirection.forward : body.transform.forward;
             var side = Vector3.Cross(Vector3.up, fwd).normalized;
             var origin = body.corePosition + fwd * 0.15f + side * Random.Range(-0.35f, 0.35f) + Vector3.up * Random.Range(-0.25f, 0.35f);
-            var long_ = (fwd + side * Random.Range(-0.35f, 0.35f) + Vector3.up * Random.Range(-0.2f, 0.2f)).normalized;
+            var longAxis = (fwd + side * Random.Range(-0.35f, 0.35f) + Vector3.up * Random.Range(-0.2f, 0.2f)).normalized;
             // 進行向きは長軸に直交（カメラから見て上下を取る）
-            var dir = Vector3.ProjectOnPlane(cam ? (cam.transform.position - origin).normalized : -fwd, long_).normalized;
+            var dir = Vector3.ProjectOnPlane(cam ? (cam.transform.position - origin).normalized : -fwd, longAxis).normalized;
             // Falls back when the camera lies almost on the long axis and the projection
             // collapses.
             if (dir.sqrMagnitude < 0.01f) dir = Vector3.up;
             q[k].position = origin;
-            q[k].rotation = Quaternion.LookRotation(-dir, Vector3.Cross(dir, long_)) * Quaternion.identity;
+            q[k].rotation = Quaternion.LookRotation(-dir, Vector3.Cross(dir, longAxis));
             // The forward axis faces away from dir, and the up axis is the cross of −dir and
-            // long_, which leaves local x, the streak's length, along long_.
-            q[k].rotation = Quaternion.LookRotation(-dir, Vector3.Cross(-dir, long_));
+            // longAxis, which leaves local x, the streak's length, along longAxis.
+            q[k].rotation = Quaternion.LookRotation(-dir, Vector3.Cross(-dir, longAxis));
             // x sets the length (1.1 to 1.6) and y the thickness.
             q[k].localScale = new Vector3(Random.Range(1.1f, 1.6f), Random.Range(0.3f, 0.45f), 1);
         }

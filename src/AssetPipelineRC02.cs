@@ -68,8 +68,8 @@ public class FinalStreaksRC02 : MonoBehaviour {
     private void Start() {
         born = Time.time;
         for (int i = 0; i < lines.Length; i++) {
-            var object_ = new GameObject("Directional pressure streak"); object_.transform.SetParent(transform, false);
-            var line = object_.AddComponent<LineRenderer>(); lines[i] = line; line.sharedMaterial = material; line.useWorldSpace = false; line.positionCount = 7;
+            var streakObject = new GameObject("Directional pressure streak"); streakObject.transform.SetParent(transform, false);
+            var line = streakObject.AddComponent<LineRenderer>(); lines[i] = line; line.sharedMaterial = material; line.useWorldSpace = false; line.positionCount = 7;
             line.startWidth = .18f; line.endWidth = .015f;
             float angle = i * Mathf.PI * 2f / lines.Length;
             for (int j = 0; j < 7; j++) {

@@ -413,14 +413,14 @@ namespace YoungNeji
                 if (atom == null && atoms != null && atoms.Count == 1)
                     foreach (System.Collections.DictionaryEntry entry in atoms) atom = entry.Value;
                 if (atom == null) return false;
-                var pyF = System.Linq.Enumerable.FirstOrDefault(atom.GetType().GetFields(bf),
+                var pitchYawField = System.Linq.Enumerable.FirstOrDefault(atom.GetType().GetFields(bf),
                     f => f.FieldType == typeof(PitchYawPair));
-                if (pyF == null) return false;
-                var curv = (PitchYawPair)pyF.GetValue(atom);
+                if (pitchYawField == null) return false;
+                var curv = (PitchYawPair)pitchYawField.GetValue(atom);
                 pitch = curv.pitch;
                 // Writes a new pair that keeps the current yaw; every missing step and every
                 // exception returns false with pitch 0.
-                if (set != null) pyF.SetValue(atom, new PitchYawPair(set.Value, curv.yaw));
+                if (set != null) pitchYawField.SetValue(atom, new PitchYawPair(set.Value, curv.yaw));
                 return true;
             }
             catch { return false; }

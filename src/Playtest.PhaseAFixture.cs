@@ -243,8 +243,8 @@ namespace YoungNeji
                 if (sec.Contains("SUB"))
                 {
                     // ---- substitution
-                    var cs_ = new[] { "S1_Back", "S2_Forward", "S3_Uphill", "S4_Air" };
-                    foreach (var cs in cs_)
+                    var cases = new[] { "S1_Back", "S2_Forward", "S3_Uphill", "S4_Air" };
+                    foreach (var cs in cases)
                     {
                         // Each substitution case starts from a cleared scene, home as its start
                         // point, and movement and aim along fwA, and then changes only what that

@@ -134,7 +134,7 @@ namespace YoungNeji
             {
                 // A fresh serial ties the later Voice(…, 99, voiceToken) calls to this activation.
                 voiceToken = ++Feedback.serial;
-                var victory0 = GetComponent<VictoryPool041>(); if (victory0) victory0.pending++;
+                var victoryPool = GetComponent<VictoryPool041>(); if (victoryPool) victoryPool.pending++;
                 Refresh(true); Feedback.Owned(characterBody, 5, duration + 1.25f, field.center + Vector3.up * .025f); Feedback.Voice(characterBody, 2, voiceToken);
             }
             Diagnostics03.Write("PALMS begin candidates=" + targets.Count + " center=" + field.center.ToString("F3") + " gameplayOrigin=" + field.activationCore.ToString("F3") + " radius=" + field.radius + " above=" + field.above + " below=" + field.below + " duration=" + duration + " language=" + VoiceLoadout.Get(characterBody));
