@@ -344,7 +344,7 @@ public class Substitution : NejiState {
             if(moved){
                 // Every velocity source is zeroed so no momentum carries through the teleport.
                 Combat.TeleportFoot(characterBody,destination);characterMotor.velocity=Vector3.zero;characterMotor.lastVelocity=Vector3.zero;characterMotor.rootMotion=Vector3.zero;characterMotor.Motor.BaseVelocity=Vector3.zero;
-                if(NetworkServer.active){Feedback.Emit(-1,origin+Vector3.up*.5f,destination,1);Feedback.Emit(1,origin+Vector3.up*.5f,destination,1);Feedback.Emit(-2,destination+Vector3.up*.5f,origin,.6f);}else OwnerRequest07.Send(characterBody,3,origin,destination,0,null,0);
+                if(NetworkServer.active){Feedback.Emit(-1,origin+Vector3.up*.5f,destination,1);Feedback.Emit(1,origin+Vector3.up*.5f,destination,1);Feedback.Emit(-2,destination+Vector3.up*.5f,origin,.6f);}else OwnerRequest07.Send(characterBody,OwnerRequest07.Substitute,origin,destination,0,null,0);
             }
             Diagnostics03.Write("SUB aimed="+aimed+" success="+moved+" distance="+Vector3.Distance(origin,destination)+" delta="+(destination-origin)+" velocity="+characterMotor.velocity+" lastVelocity="+characterMotor.lastVelocity);
         }

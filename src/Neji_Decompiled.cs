@@ -729,7 +729,7 @@ public class BarrageSuspend04 : MonoBehaviour
 			}
 			else if (Util.HasEffectiveAuthority(base.gameObject))
 			{
-				OwnerRequest07.Send(base.GetComponent<CharacterBody>(), 1, Vector3.zero, Vector3.zero, pause ? 1 : 0, null);
+				OwnerRequest07.Send(base.GetComponent<CharacterBody>(), OwnerRequest07.Pause, Vector3.zero, Vector3.zero, pause ? 1 : 0, null);
 			}
 		}
 	}

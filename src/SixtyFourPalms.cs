@@ -314,7 +314,7 @@ namespace YoungNeji
         private void TrailFx(Vector3 a, Vector3 b)
         {
             if (NetworkServer.active) Feedback.Trail(characterBody, a, b);
-            else OwnerRequest07.Send(characterBody, 2, a, b, 0f, null, 0);
+            else OwnerRequest07.Send(characterBody, OwnerRequest07.Trail, a, b, 0f, null, 0);
         }
         public static SixtyFourPalms Of(CharacterBody b)
         {
@@ -461,7 +461,7 @@ namespace YoungNeji
                     {
                         // A client authority counts the strike locally and sends its index; the
                         // server applies the damage in ServerStrike.
-                        OwnerRequest07.Send(characterBody, 0, p, Vector3.zero, 0f, struck, count); count++; visits[struck]++;
+                        OwnerRequest07.Send(characterBody, OwnerRequest07.Strike, p, Vector3.zero, 0f, struck, count); count++; visits[struck]++;
                         if (milestones.Contains(count)) Diagnostics03.Write("PALMS milestone=" + count + " elapsed=" + fixedAge + " techniqueTime=" + Clock);
                         if (!struck || !struck.alive) target = null; continue;
                     }
